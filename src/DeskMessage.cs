@@ -1,0 +1,61 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace DrariLia.Core;
+
+/// <summary>
+/// One flat record carries every control message. Type selects the kind, and only the fields that
+/// kind uses are set; the rest stay null.
+/// </summary>
+public sealed record DeskMessage
+{
+    public required string Type { get; init; }
+    public int? Version { get; init; }
+    public string? DeviceName { get; init; }
+    public string? AccountDeviceID { get; init; }
+    public string[]? Capabilities { get; init; }
+    public string? SourceName { get; init; }
+    public RemoteWindow[]? Windows { get; init; }
+    public RemoteDisplay[]? Displays { get; init; }
+    public string? Platform { get; init; }
+    public SessionConfiguration? Configuration { get; init; }
+    public DeskSize? Size { get; init; }
+    public string? Text { get; init; }
+    public string? Phase { get; init; }
+    public double? X { get; init; }
+    public double? Y { get; init; }
+    public double? Dx { get; init; }
+    public double? Dy { get; init; }
+    public string? Key { get; init; }
+    public int? ClickCount { get; init; }
+    public ulong? Modifiers { get; init; }
+    public HardwareKey? HardwareKey { get; init; }
+    public WindowsKey? WindowsKey { get; init; }
+    public EncodingInfo? Encoding { get; init; }
+    public ulong? PingID { get; init; }
+    public ClipboardWire? Clipboard { get; init; }
+    public FileWire? File { get; init; }
+    public GitWire? Git { get; init; }
+    public SharedNoteWire? SharedNote { get; init; }
+    public WorkspaceWire? Workspace { get; init; }
+    public string? WorkspaceID { get; init; }
+    public uint? StreamGeneration { get; init; }
+    public RemoteAuthWire? RemoteAuth { get; init; }
+    public int? AudioPort { get; init; }
+    public string? AudioToken { get; init; }
+    public AppActionsWire? AppActions { get; init; }
+    public MicrophoneWire? Microphone { get; init; }
+
+    public byte[] Serialize() => JsonSerializer.SerializeToUtf8Bytes(this, DeskProtocol.Json);
+
+    /// <summary>
+    /// Returns null instead of throwing for input over 131072 bytes, malformed JSON, a missing
+    /// required Type, or a JSON null literal. The size check runs before any parsing.
+    /// </summary>
+    public static DeskMessage? Parse(byte[] data)
+    {
+        if (data.Length > 131072) return null;
+        try { return JsonSerializer.Deserialize<DeskMessage>(data, DeskProtocol.Json); }
+        catch (JsonException) { return null; }
+    }
+}
