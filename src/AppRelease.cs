@@ -10,6 +10,10 @@ public sealed record AppRelease(
     [property: JsonPropertyName("sha256")] string Sha256,
     [property: JsonPropertyName("release_notes")] string ReleaseNotes)
 {
+    [JsonPropertyName("afdian")] public string? Afdian { get; init; }
+    [JsonPropertyName("environment")] public string? Environment { get; init; }
+    [JsonPropertyName("channel")] public string? Channel { get; init; }
+    [JsonPropertyName("compliant")] public bool Compliant { get; init; }
     /// <summary>
     /// Requires a Windows release, a parsable version, an absolute https link with no user info or
     /// fragment whose path ends in .exe or .msi in any case, and 64 hex digits of SHA-256.

@@ -59,3 +59,33 @@ public sealed record DeskMessage
         catch (JsonException) { return null; }
     }
 }
+
+/// <summary>A window the host offers; its ID is what SessionConfiguration.WindowID selects.</summary>
+public sealed record RemoteWindow(uint ID, string Title);
+
+/// <summary>A display the host offers; its ID is what SessionConfiguration.DisplayID selects.</summary>
+public sealed record RemoteDisplay(string ID, string Name);
+
+public static class DeskProtocol
+{
+    /// <summary>
+    /// Shared by every wire record and the saved note: camel-case names, and null fields left out
+    /// of what is written.
+    /// </summary>
+    public static readonly JsonSerializerOptions Json = new()
+    {
+        PropertyNamingPolicy = JsonNamingPolicy.CamelCase,
+        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
+    };
+
+    /// <summary>Exactly six ASCII digits.</summary>
+    public static bool ValidCode(string? code) => code is { Length: 6 } && code.All(char.IsAsciiDigit);
+
+    /// <summary>
+    /// The 32-byte TLS pre-shared key: SHA-256 of the prefixed code, as AuthenticateSession derives
+    /// its key from a token.
+    /// </summary>
+    public static byte[] Psk(string code) => ValidCode(code)
+        ? System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes("MobileDesk/1/" + code))
+        : throw new ArgumentException("Enter the six-digit connection code.");
+}

@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace DrariLia.Core;
 
 public record EncodingInfo(string Codec, int Width, int Height, int TargetBitRate);
@@ -61,4 +63,20 @@ public sealed record SessionConfiguration
         // The clamp keeps the bit rate within the same 0.25–24 Mbps range that Validate enforces.
         return new EncodingInfo("h264", width, height, (int)Math.Clamp(estimated, 250_000, 24_000_000));
     }
+}
+
+/// <summary>A desktop or capture size in pixels.</summary>
+public sealed record DeskSize(int Width, int Height)
+{
+    /// <summary>
+    /// Each side 480–5120 and at most 4480 × 2520 pixels in all, the limits that Validate reports.
+    /// </summary>
+    [JsonIgnore] public bool IsValid => Width is >= 480 and <= 5120 && Height is >= 480 and <= 5120 &&
+        (long)Width * Height <= 4480L * 2520;
+}
+
+public static class CaptureModes
+{
+    /// <summary>App Windows arranges three columns only at these two sizes.</summary>
+    public static bool PanelSize(DeskSize size) => size is { Width: 2400 or 2000, Height: 1280 };
 }

@@ -32,3 +32,13 @@ public sealed record FileWire
     /// <summary>Destination directory.</summary>
     public string? Destination { get; init; }
 }
+
+/// <summary>One entry of a folder listing.</summary>
+public sealed record FileEntry(string Name, string Path, bool Directory, long? Size = null);
+
+public static class FileTransfers
+{
+    /// <summary>A plain file name: no folder part, not "." or "..", no control characters.</summary>
+    public static bool ValidName(string name) => name.Length > 0 && name is not ("." or "..") &&
+        name.IndexOfAny(['/', '\\']) < 0 && !name.Any(char.IsControl);
+}

@@ -267,7 +267,7 @@ public static class RemoteConnectionTiming
     public static readonly TimeSpan EstablishedIdle = TimeSpan.FromSeconds(15);
 }
 
-public sealed class RemoteTakeoverException : IOException
+public sealed class RemoteTakeoverException(string code) : IOException(RemoteAuthorization.ErrorText(code))
 {
-    public string Code { get; }
+    public string Code { get; } = code;
 }

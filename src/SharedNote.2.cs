@@ -103,7 +103,6 @@ public sealed class SharedNoteStore
     }
 }
 
-public enum SharedNoteState { Disconnected, Unsupported, Local, Syncing, Synced, Failed }
 public sealed record SharedNoteSnapshot(SharedNoteDocument Document, SharedNoteState State = SharedNoteState.Disconnected, bool Available = false, bool Ready = false, string PeerName = "Remote computer", string? Error = null, string? Notice = null)
 {
     public bool CanEdit => Available && Ready;
