@@ -81,7 +81,7 @@ public sealed class GitGraph
                 if (parentLane == lanes.Count) lanes.Add(null);
                 lanes[parentLane] = (parents[i], color);
                 parentPairs.Add((parentLane, color));
-                if (i > 0) next = 2 + (color - 1) % 4;
+                if (i > 0 && color >= 2) next = 2 + (color - 1) % 4;
             }
             List<GitGraphEdge> edges = [];
             List<int> parentColors = [];

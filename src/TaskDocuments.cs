@@ -624,8 +624,8 @@ public sealed class TaskDocuments {
                 }
                 var record = Record(operation.Kind, operation.Id);
                 // Only the next unsent change for the item is rebased onto the confirmed server
-                // copy.
-                if (cache.Operations.FirstOrDefault(o => o.Kind == operation.Kind && o.Id == operation.Id) is { Sent: false } replacement) {
+                // copy; one that ApplyChange flagged a conflict keeps its base for Resolve.
+                if (cache.Operations.FirstOrDefault(o => o.Kind == operation.Kind && o.Id == operation.Id) is { Sent: false, Conflict: false } replacement) {
                     replacement.BaseVersion = record.Version;
                     replacement.Base = Copy(record.Cloud);
                 }

@@ -342,7 +342,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
                         // A panel whose stream was stopped after a failure restarts its whole
                         // group, not just itself.
                         if (entry.GroupID is not null && entry.VideoGeneration is null)
-                            await RestartPanels(entry, cancel);
+                            await RestartPanels(entry, cancel, keepActive: false);
                         else
                             await Focus(entry);
                         break;
@@ -412,8 +412,8 @@ public sealed class WorkspaceHost : IAsyncDisposable
     }
 
     /// <summary>Stops and restarts every panel in the entry's group, then focuses the previously
-    /// active panel or the given one.</summary>
-    private async Task RestartPanels(Entry entry, CancellationToken cancel, bool arrange = true)
+    /// active panel or, when activating, the given one.</summary>
+    private async Task RestartPanels(Entry entry, CancellationToken cancel, bool arrange = true, bool keepActive = true)
     {
         if (entry.GroupID is null)
             return;
@@ -431,9 +431,9 @@ public sealed class WorkspaceHost : IAsyncDisposable
                 await group[0].Capture.ArrangePanels(cancel);
             foreach (var panel in group)
                 Start(panel, NextGeneration());
-            // After a rearrangement the previously active panel keeps focus. Otherwise the given
-            // entry is focused.
-            await Focus(arrange && previous is not null && entries.Contains(previous) ? previous : entry);
+            // After a rearrangement the previously active panel keeps focus, unless the given
+            // entry is being activated. Otherwise the given entry is focused.
+            await Focus(arrange && keepActive && previous is not null && entries.Contains(previous) ? previous : entry);
         }
         catch
         {
