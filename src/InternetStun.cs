@@ -53,7 +53,7 @@ public static class InternetStun
                     reply.AsSpan(4, 16).SequenceEqual(request.AsSpan(4, 16))) return true;
             }
         }
-        catch (Exception ex) when (ex is SocketException or OperationCanceledException or IndexOutOfRangeException or FormatException)
+        catch (Exception ex) when (ex is SocketException or OperationCanceledException or IndexOutOfRangeException or ArgumentException)
         {
             return false;
         }
