@@ -109,8 +109,7 @@ public sealed class SignalingServer : IAsyncDisposable
         catch (Exception ex) when (ex is WebSocketException or OperationCanceledException) { client.Socket.Abort(); }
     }
 
-    static Task Error(Client client, string code, object? fields = null) =>
-        Send(client, fields ?? new { type = "error", code });
+    static Task Error(Client client, string code) => Send(client, new { type = "error", code });
 
     static string Text(JsonElement m, string name) => m.GetProperty(name).GetString() ?? throw new FormatException();
 

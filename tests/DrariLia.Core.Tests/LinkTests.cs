@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -30,7 +29,7 @@ public class LinkTests
     [Fact]
     public async Task SilenceClosesWithTheTimeoutText()
     {
-        var (a, silent) = await Streams();
+        var (a, silent) = await Peers.Streams();
         var peer = new DeskPeer(a);
         var closed = new TaskCompletionSource<string?>();
         peer.OnClosed = reason => closed.TrySetResult(reason);
@@ -38,8 +37,6 @@ public class LinkTests
         Assert.Equal("The connection timed out. Reconnect.", await closed.Task.WaitAsync(TimeSpan.FromSeconds(30)));
         silent.Dispose();
     }
-
-    static Task<(Stream, Stream)> Streams() => Peers.Streams();
 
     [Fact]
     public void ParseReturnsNullForOversizeMalformedAndTypelessInput()
