@@ -98,12 +98,12 @@ static void announce(peer *p, channel *c) {
     enqueue(p, c, FRAME_OPEN, c->stream, c->label, (uint32_t)strlen(c->label));
 }
 
-/* The reader and the writer each finish once; the second one closes the socket. */
+/* The reader and the writer each finish once; the second one closes the socket and forgets its
+   number, so a later delete cannot shut a socket that has since reused it. */
 static void finish(peer *p) {
     pthread_mutex_lock(&lock);
-    int last = ++p->finished == 2;
+    if (++p->finished == 2) { close(p->fd); p->fd = -1; }
     pthread_mutex_unlock(&lock);
-    if (last) close(p->fd);
 }
 
 /* Sends queued frames in order; a local channel opens once its announcement is written. After a
@@ -146,7 +146,7 @@ static channel *byStream(peer *p, uint32_t stream) {
 static void serve(peer *p) {
     pthread_t thread;
     pthread_mutex_lock(&lock);
-    if (p->deleted) { pthread_mutex_unlock(&lock); close(p->fd); return; }
+    if (p->deleted) { close(p->fd); p->fd = -1; pthread_mutex_unlock(&lock); return; }
     p->connected = 1;
     for (int i = 1; i < nextId; i++)
         if (kinds[i] == 'c' && ((channel *)objects[i])->pc == p->id && !((channel *)objects[i])->deleted && !((channel *)objects[i])->announced) announce(p, objects[i]);
