@@ -11,7 +11,7 @@ namespace DrariLia.Core;
 /// </summary>
 public static class InternetStun
 {
-    public static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
+    static readonly TimeSpan Timeout = TimeSpan.FromSeconds(3);
 
     public static async Task<string[]> Select(string[] urls, CancellationToken cancel)
     {

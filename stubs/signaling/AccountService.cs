@@ -4,10 +4,8 @@
 // controller device to an online host device of the same account.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
-using System.Text;
 using DrariLia.Core;
 using Org.BouncyCastle.Crypto.Parameters;
-using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 
 namespace DrariLia.Stubs;
@@ -66,14 +64,8 @@ public sealed class AccountDevice : IAccountSignaling
     public string SignalingScope { get; }
     public string Ticket { get; } = InternetIdentity.Encode(RandomNumberGenerator.GetBytes(32));
 
-    public Task<AccountSignalingHello> SignalingHello(string audience, string nonce)
-    {
-        var signer = new Ed25519Signer();
-        signer.Init(true, key);
-        var text = Encoding.UTF8.GetBytes(AccountService.HelloText(audience, nonce, Ticket));
-        signer.BlockUpdate(text, 0, text.Length);
-        return Task.FromResult(new AccountSignalingHello(PublicKey, InternetIdentity.Encode(signer.GenerateSignature()), Ticket));
-    }
+    public Task<AccountSignalingHello> SignalingHello(string audience, string nonce) =>
+        Task.FromResult(new AccountSignalingHello(PublicKey, RemoteAuthorization.Sign(key, AccountService.HelloText(audience, nonce, Ticket)), Ticket));
 
     public string[] LoadSignalingEnds() => ends;
     public void SaveSignalingEnds(string[] sessions) => ends = sessions;

@@ -71,12 +71,6 @@ public class ClipboardTests
 
 public class SharedNoteTests
 {
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
-        Assert.True(condition());
-    }
-
     static (SharedNoteStore, SharedNoteSession, string) Device(string folder)
     {
         var path = Path.Combine(folder, Guid.NewGuid().ToString(), "note.json");
@@ -92,13 +86,13 @@ public class SharedNoteTests
         a.Connect("B", true, wire => b.Receive(wire));
         b.Connect("A", true, wire => a.Receive(wire));
         a.Open(); b.Open();
-        await Until(() => a.Snapshot.CanEdit && b.Snapshot.CanEdit);
+        await Wait.Until(() => a.Snapshot.CanEdit && b.Snapshot.CanEdit);
         Assert.True(a.Edit("shopping list"));
-        await Until(() => storeB.Document.Text == "shopping list" && a.Snapshot.State == SharedNoteState.Synced && b.Snapshot.State == SharedNoteState.Synced);
+        await Wait.Until(() => storeB.Document.Text == "shopping list" && a.Snapshot.State == SharedNoteState.Synced && b.Snapshot.State == SharedNoteState.Synced);
 
         Assert.True(a.Edit("from a"));
         Assert.True(b.Edit("from b"));
-        await Until(() => storeA.Document.Revision == storeB.Document.Revision && a.Snapshot.State == SharedNoteState.Synced);
+        await Wait.Until(() => storeA.Document.Revision == storeB.Document.Revision && a.Snapshot.State == SharedNoteState.Synced);
         Assert.Contains(storeA.Document.Text, new[] { "from a", "from b" });
         // The saved note survives a reload.
         Assert.Equal(storeA.Document.Revision, new SharedNoteStore(pathA).Document.Revision);

@@ -102,11 +102,7 @@ public class PskTests
     {
         async Task<(Task<DeskPeer>, Task<DeskPeer>)> Session(string hostToken, string controllerToken)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var client = new TcpClient();
-            await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
-            var server = await listener.AcceptTcpClientAsync(); listener.Stop();
+            var (client, server) = await Peers.Sockets();
             var pair = (PskTransport.AuthenticateSession(server, hostToken, true), PskTransport.AuthenticateSession(client, controllerToken, false));
             await Task.WhenAny(Task.WhenAll(pair.Item1, pair.Item2), Task.Delay(30_000));
             return pair;

@@ -7,7 +7,7 @@ namespace DrariLia.Core.Tests;
 /// <summary>Connected streams and peers over loopback TCP, and a wait for what a peer receives.</summary>
 static class Peers
 {
-    public static async Task<(Stream, Stream)> Streams()
+    public static async Task<(TcpClient Client, TcpClient Server)> Sockets()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -15,6 +15,12 @@ static class Peers
         await client.ConnectAsync(IPAddress.Loopback, ((IPEndPoint)listener.LocalEndpoint).Port);
         var server = await listener.AcceptTcpClientAsync();
         listener.Stop();
+        return (client, server);
+    }
+
+    public static async Task<(Stream, Stream)> Streams()
+    {
+        var (client, server) = await Sockets();
         return (client.GetStream(), server.GetStream());
     }
 

@@ -7,10 +7,11 @@ public class TaskSyncTests
 {
     readonly TasksService service = new();
 
-    (TaskDocuments Tasks, TaskSynchronizer Sync) Device() =>
-        Device(new TaskDocuments(Directory.CreateTempSubdirectory().FullName, "account-1"));
-
-    (TaskDocuments, TaskSynchronizer) Device(TaskDocuments tasks) => (tasks, new TaskSynchronizer(tasks, service));
+    (TaskDocuments Tasks, TaskSynchronizer Sync) Device()
+    {
+        var tasks = new TaskDocuments(Directory.CreateTempSubdirectory().FullName, "account-1");
+        return (tasks, new TaskSynchronizer(tasks, service));
+    }
 
     static string Field(TaskDocuments tasks, string id, string name) => tasks.Find("task", id)![name]!.GetValue<string>();
 
