@@ -1,6 +1,7 @@
-// Stand-in for the tasks service behind ITaskTransport. A small working replacement: it keeps the
-// items pushed to it with their versions and a change log that pull pages through, merges stale
-// changes field by field and reports conflicts, and turns repository imports into projects.
+// Stand-in for the tasks service behind ITaskTransport. A small working replacement: it starts with
+// the four statuses every device seeds and keeps the items pushed to it with their versions and a
+// change log that pull pages through, asks for recovery when a cursor lies beyond that log, merges
+// stale changes field by field and reports conflicts, and turns repository imports into projects.
 using System.Text.Json.Nodes;
 using System.Web;
 using DrariLia.Core;
@@ -12,6 +13,19 @@ public sealed class TasksService : ITaskTransport
     readonly object gate = new();
     readonly Dictionary<(string Kind, string Id), (long Version, JsonObject? Data)> items = [];
     readonly List<JsonObject> log = [];
+
+    /// <summary>Devices seed these statuses at version 0 as already held here, so edits to them
+    /// merge onto them and a pull from cursor 0 returns them.</summary>
+    public TasksService()
+    {
+        foreach (var (id, name, color, order) in new[] { ("todo", "To do", "gray", 0), ("in_progress", "In progress", "blue", 1),
+                                                       ("testing", "Testing", "yellow", 2), ("done", "Done", "green", 3) })
+        {
+            items[("status", id)] = (0, new JsonObject { ["id"] = id, ["name"] = name, ["color"] = color, ["order"] = order,
+                ["is_completed"] = id == "done", ["is_default"] = id == "todo", ["is_quick_complete"] = id == "done" });
+            log.Add(Change("status", id));
+        }
+    }
 
     public Task<JsonObject> Request(string path, JsonObject body, CancellationToken cancellation)
     {
@@ -69,6 +83,9 @@ public sealed class TasksService : ITaskTransport
     JsonObject Pull(System.Collections.Specialized.NameValueCollection query)
     {
         var after = int.Parse(query["after"] ?? "0"); var limit = Math.Clamp(int.Parse(query["limit"] ?? "200"), 1, 1000);
+        // A cursor this log never gave out (from another service) cannot be continued: the device
+        // reloads from 0 with a recovery pull.
+        if (after > log.Count && query["recovery"] != "1") return new() { ["reset_required"] = true };
         var page = log.Skip(after).Take(limit).Select(c => (JsonNode)c.DeepClone()).ToArray();
         return new() { ["changes"] = new JsonArray(page), ["cursor"] = after + page.Length, ["has_more"] = after + page.Length < log.Count };
     }

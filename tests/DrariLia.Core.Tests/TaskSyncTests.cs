@@ -32,6 +32,26 @@ public class TaskSyncTests
         await syncA.Synchronize(pull: true);
         Assert.Equal("in_progress", Field(a, id, "status_id"));
 
+        // A seeded status renamed and moved on A reaches B whole; both still save, move and toggle.
+        a.SaveStatus("testing", "Review", "purple", completed: false, isDefault: false, quickComplete: false);
+        a.MoveStatus("testing", 1);
+        await syncA.Synchronize(pull: true);
+        await syncB.Synchronize(pull: true);
+        Assert.Equal("""{"id":"testing","name":"Review","color":"purple","order":3,"is_completed":false,"is_default":false,"is_quick_complete":false}""",
+            b.Find("status", "testing")!.ToJsonString());
+        b.SaveStatus("done", "Finished", "green", completed: true, isDefault: false, quickComplete: true);
+        b.MoveStatus("done", -1);
+        b.ToggleCompleted(id);
+        await syncB.Synchronize(pull: true);
+        await syncA.Synchronize(pull: true);
+        Assert.Equal("done", Field(a, id, "status_id"));
+        a.ToggleCompleted(id);
+        a.MoveStatus("todo", 1);
+        await syncA.Synchronize(pull: true);
+        await syncB.Synchronize(pull: true);
+        Assert.Equal("in_progress", Field(b, id, "status_id"));
+        Assert.Equal(["done", "todo", "in_progress", "testing"], b.All("status").OrderBy(s => s["order"]!.GetValue<int>()).Select(s => s["id"]!.GetValue<string>()));
+
         var task = a.Find("task", id)!; task["title"] = "Plan from A"; a.Edit("task", id, task);
         task = b.Find("task", id)!; task["title"] = "Plan from B"; b.Edit("task", id, task);
         await syncA.Synchronize(pull: true);
@@ -84,5 +104,21 @@ public class TaskSyncTests
         Assert.Equal(2, syncB.PullRequests);
         Assert.Equal(201, b.All("task").Count);
         Assert.True(b.Loaded);
+    }
+
+    [Fact]
+    public async Task ACursorFromAnotherServiceRecoversWhatThisServiceHolds()
+    {
+        var (a, syncA) = Device();
+        for (var i = 0; i < 3; i++) a.CreateTask("Old " + i);
+        await syncA.Synchronize(pull: true);
+        var kept = a.CreateTask("Kept");
+        var other = new TaskSynchronizer(a, new TasksService());
+        await other.Synchronize(pull: true);
+        Assert.Null(other.Error);
+        Assert.Equal(4, a.All("status").Count);
+        Assert.Equal(kept, Assert.Single(a.All("task"))["id"]!.GetValue<string>());
+        Assert.Equal(0, a.PendingCount);
+        Assert.False(a.Recovering);
     }
 }
