@@ -361,9 +361,13 @@ public sealed class WorkspaceHost : IAsyncDisposable
                         if (active is not null && closed.Contains(active))
                             active = null;
                         // With no entries left, Focus(null) clears the active workspace and still
-                        // bumps the focus generation.
+                        // bumps the focus generation. A panel of a stopped group restarts its
+                        // whole group, as in "activate".
                         var next = active ?? entries.FirstOrDefault();
-                        await Focus(next);
+                        if (next?.GroupID is not null && next.VideoGeneration is null)
+                            await RestartPanels(next, cancel, keepActive: false);
+                        else
+                            await Focus(next);
                         break;
                     }
                     case "stop":

@@ -84,10 +84,10 @@ public class WorkspaceHostTests
         Assert.Equal(4, states.Count);
     }
 
-    [Fact]
-    public async Task ActivatingAStoppedPanelGroupFocusesTheActivatedPanel()
+    /// <summary>Creates a three-panel group and then "Mail", and fails a panel: the group's
+    /// streams stop but its entries stay.</summary>
+    async Task<(FakeCapture Group, RemoteWorkspace[] Panels, string Window)> StoppedPanelGroup(WorkspaceHost host)
     {
-        var host = Host(panels: true);
         FakeCapture group = new("ChatGPT", 30), middle = new("ChatGPT middle"), right = new("ChatGPT right"), other = new("Mail", 20);
         group.Panels = [new FakeCapture("unused"), middle, right];
         made.Enqueue(group); made.Enqueue(other);
@@ -96,13 +96,20 @@ public class WorkspaceHostTests
         Assert.Equal(3, panels.Length);
         Assert.Equal(panels[1].Id, states[^1].ActiveID);
         await host.Receive(new() { Op = "create", RequestID = "r2", Configuration = App(2) });
-        var window = states[^1].ActiveID;
-        // A failure stops the group's streams but keeps its entries.
+        var window = states[^1].ActiveID!;
         middle.Fail!("The capture stopped.");
         await Task.Delay(200);
         Assert.Equal("The capture stopped.", states[^1].Text);
         Assert.All(states[^1].Workspaces!.Where(w => w.GroupID is not null), w => Assert.Null(w.StreamGeneration));
         Assert.Equal(window, states[^1].ActiveID);
+        return (group, panels, window);
+    }
+
+    [Fact]
+    public async Task ActivatingAStoppedPanelGroupFocusesTheActivatedPanel()
+    {
+        var host = Host(panels: true);
+        var (group, panels, _) = await StoppedPanelGroup(host);
 
         await host.Receive(new() { Op = "activate", RequestID = "r3", Id = panels[2].Id });
         Assert.Null(states[^1].Text);
@@ -113,6 +120,19 @@ public class WorkspaceHostTests
         group.OnLayoutChange!();
         await Task.Delay(200);
         Assert.Equal(panels[2].Id, states[^1].ActiveID);
+    }
+
+    [Fact]
+    public async Task RemovingAWorkspaceRestartsTheStoppedGroupItFocuses()
+    {
+        var host = Host(panels: true);
+        var (group, panels, window) = await StoppedPanelGroup(host);
+        var arranged = group.Log.Count(e => e == "arrange");
+        await host.Receive(new() { Op = "remove", RequestID = "r3", Id = window });
+        Assert.Equal(panels[0].Id, states[^1].ActiveID);
+        Assert.Equal(arranged + 1, group.Log.Count(e => e == "arrange"));
+        Assert.Equal(3, states[^1].Workspaces!.Length);
+        Assert.All(states[^1].Workspaces!, w => Assert.DoesNotContain(w.StreamGeneration, panels.Select(p => p.StreamGeneration).Append(null)));
     }
 }
 
