@@ -9,7 +9,7 @@ namespace DrariLia.Core;
 /// Sets SSH_ASKPASS and the pipe name in the child's environment, then answers prompts over that
 /// pipe until disposed or cancelled.
 /// </summary>
-internal sealed class GitAskPassSession : IDisposable
+public sealed class GitAskPassSession : IDisposable
 {
     private readonly CancellationTokenSource lifetime;
     private readonly CancellationTokenSource operation;

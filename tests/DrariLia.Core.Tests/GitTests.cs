@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using DrariLia.Core;
 
 namespace DrariLia.Core.Tests;
@@ -34,19 +36,53 @@ public class GitLinkTests
     }
 
     [Fact]
-    public async Task AskPassHelperAnswersThroughTheSession()
+    public async Task GitPromptsReachTheHandlerThroughTheSessionAndHelper()
     {
-        var helper = Directory.GetFiles(Path.Combine(Repository.Root, "example", "bin"), "DrariLia.Example.dll", SearchOption.AllDirectories).First();
-        var info = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true, ArgumentList = { helper, "Password", "for", "origin:" } };
-        using var operation = new CancellationTokenSource();
-        string? prompt = null;
-        using var session = new GitAskPassSession(info, helper, "request-1", (wire, _) => { prompt = wire.Prompt; return Task.FromResult<string>("s3cret"); }, operation);
-        Assert.Equal(helper, info.Environment["SSH_ASKPASS"]);
-        using var process = Process.Start(info)!;
-        var output = await process.StandardOutput.ReadToEndAsync();
-        await process.WaitForExitAsync();
-        Assert.Equal("s3cret", output.Trim());
-        Assert.Equal("Password for origin:", prompt);
+        // git reads a dumb-http repository whose server wants a user name and password; git runs
+        // the example program as its askpass helper, as a host app runs its own program.
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        GitDataTests.Git(folder, "init", "-q", "--bare", "repo.git");
+        GitDataTests.Git(Path.Combine(folder, "repo.git"), "update-server-info");
+        var probe = new TcpListener(IPAddress.Loopback, 0); probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        using var server = new HttpListener { Prefixes = { $"http://localhost:{port}/" } };
+        server.Start();
+        _ = Task.Run(async () =>
+        {
+            while (await server.GetContextAsync() is { } context)
+            {
+                var file = Path.Combine(folder, context.Request.Url!.AbsolutePath.TrimStart('/'));
+                if (context.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String("ada:s3cret"u8.ToArray()))
+                    (context.Response.StatusCode, context.Response.Headers["WWW-Authenticate"]) = (401, "Basic realm=\"git\"");
+                else if (File.Exists(file) && !file.Contains("git-upload-pack")) context.Response.OutputStream.Write(File.ReadAllBytes(file));
+                else context.Response.StatusCode = 404;
+                context.Response.Close();
+            }
+        });
+        var helper = Path.ChangeExtension(Directory.GetFiles(Path.Combine(Repository.Root, "example", "bin"), "DrariLia.Example.dll", SearchOption.AllDirectories).First(), null);
+        async Task<(int Exit, bool Cancelled, List<string?> Prompts)> LsRemote(string? password)
+        {
+            var info = new ProcessStartInfo("git") { ArgumentList = { "ls-remote", $"http://localhost:{port}/repo.git" } };
+            info.Environment["GIT_TERMINAL_PROMPT"] = "0";
+            using var operation = new CancellationTokenSource();
+            List<string?> prompts = [];
+            using var session = new GitAskPassSession(info, helper, "request-1", (wire, _) =>
+            {
+                prompts.Add(wire.Prompt);
+                return Task.FromResult(wire.Prompt!.StartsWith("Username") ? "ada" : password);
+            }, operation);
+            using var process = Process.Start(info)!;
+            await process.WaitForExitAsync();
+            return (process.ExitCode, session.Cancelled, prompts);
+        }
+        var (exit, cancelled, asked) = await LsRemote("s3cret");
+        Assert.Equal(0, exit);
+        Assert.False(cancelled);
+        Assert.Equal([$"Username for 'http://localhost:{port}': ", $"Password for 'http://ada@localhost:{port}': "], asked);
+        // A prompt answered with nothing cancels the operation, and git gives up.
+        (exit, cancelled, _) = await LsRemote(null);
+        Assert.NotEqual(0, exit);
+        Assert.True(cancelled);
         Assert.False(GitAskPass.TryRun(["no pipe here"]));
     }
 }
@@ -59,7 +95,7 @@ static class Repository
 
 public class GitDataTests
 {
-    static string Git(string folder, params string[] args)
+    internal static string Git(string folder, params string[] args)
     {
         var info = new ProcessStartInfo("git") { WorkingDirectory = folder, RedirectStandardOutput = true };
         foreach (var arg in args) info.ArgumentList.Add(arg);
