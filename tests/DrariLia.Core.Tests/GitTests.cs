@@ -54,7 +54,7 @@ public class GitLinkTests
                 var file = Path.Combine(folder, context.Request.Url!.AbsolutePath.TrimStart('/'));
                 if (context.Request.Headers["Authorization"] != "Basic " + Convert.ToBase64String("ada:s3cret"u8.ToArray()))
                     (context.Response.StatusCode, context.Response.Headers["WWW-Authenticate"]) = (401, "Basic realm=\"git\"");
-                else if (File.Exists(file) && !file.Contains("git-upload-pack")) context.Response.OutputStream.Write(File.ReadAllBytes(file));
+                else if (File.Exists(file)) context.Response.OutputStream.Write(File.ReadAllBytes(file));
                 else context.Response.StatusCode = 404;
                 context.Response.Close();
             }
