@@ -16,11 +16,13 @@ public static class PskTransport
 {
     static readonly byte[] Identity = Encoding.UTF8.GetBytes("MobileDesk/1");
     /// <summary>
-    /// Client and server must offer the same single suite and version, or negotiation fails.
+    /// Client and server must offer the same single suite and version, or negotiation fails. The
+    /// suite adds an ephemeral ECDH exchange to the key, so a recorded handshake cannot be tested
+    /// offline against the million possible codes.
     /// </summary>
     sealed class Client(byte[] key) : Org.BouncyCastle.Tls.PskTlsClient(new Org.BouncyCastle.Tls.Crypto.Impl.BC.BcTlsCrypto(new SecureRandom()), Identity, key)
     {
-        protected override int[] GetSupportedCipherSuites() => [Org.BouncyCastle.Tls.CipherSuite.TLS_PSK_WITH_AES_128_GCM_SHA256];
+        protected override int[] GetSupportedCipherSuites() => [Org.BouncyCastle.Tls.CipherSuite.TLS_ECDHE_PSK_WITH_AES_128_GCM_SHA256];
         protected override Org.BouncyCastle.Tls.ProtocolVersion[] GetSupportedVersions() => [Org.BouncyCastle.Tls.ProtocolVersion.TLSv12];
     }
 
@@ -40,7 +42,7 @@ public static class PskTransport
         /// PSK suites use no certificates, so certificate status is switched off.
         /// </summary>
         protected override bool AllowCertificateStatus() => false;
-        protected override int[] GetSupportedCipherSuites() => [Org.BouncyCastle.Tls.CipherSuite.TLS_PSK_WITH_AES_128_GCM_SHA256];
+        protected override int[] GetSupportedCipherSuites() => [Org.BouncyCastle.Tls.CipherSuite.TLS_ECDHE_PSK_WITH_AES_128_GCM_SHA256];
         protected override Org.BouncyCastle.Tls.ProtocolVersion[] GetSupportedVersions() => [Org.BouncyCastle.Tls.ProtocolVersion.TLSv12];
     }
 
