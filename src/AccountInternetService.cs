@@ -184,7 +184,7 @@ public sealed class AccountInternetService : IAsyncDisposable
             if (online) { try { await Send(new { type = "disconnect", sessionId = id }); } catch (IOException) { } }
         }
     }
-    Task RequestConnection(AccountRemotePermit permit) => Send(new { type = "connect", targetDeviceId = permit.SessionId, replacingSessionId });
+    Task RequestConnection(AccountRemotePermit permit) => Send(new { type = "connect", targetDeviceId = permit.HostDeviceId, replacingSessionId });
     /// <summary>
     /// &amp;&amp; binds tighter than ||: either owner is the active rtc for this session id, or it
     /// is the candidate stored under id.

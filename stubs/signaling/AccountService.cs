@@ -13,7 +13,8 @@ namespace DrariLia.Stubs;
 public sealed class AccountService
 {
     readonly ConcurrentDictionary<string, AccountDevice> devices = new();
-    readonly ConcurrentDictionary<string, AccountRemotePermit> permits = new();
+    /// <summary>The latest permit from each controller to each host.</summary>
+    readonly ConcurrentDictionary<(string Controller, string Host), AccountRemotePermit> permits = new();
 
     /// <summary>Whether a device is online at the coordination server; the server sets it.</summary>
     public Func<string, bool> Presence { get; set; } = _ => false;
@@ -35,14 +36,14 @@ public sealed class AccountService
         var permit = new AccountRemotePermit(Guid.NewGuid().ToString(), hostDeviceId, controller.DeviceId, host.PublicKey,
             InternetIdentity.Encode(RandomNumberGenerator.GetBytes(32)), InternetIdentity.Encode(RandomNumberGenerator.GetBytes(32)),
             InternetIdentity.Encode(RandomNumberGenerator.GetBytes(32)), DateTimeOffset.UtcNow.AddMinutes(5).ToUnixTimeSeconds());
-        permits[permit.SessionId] = permit;
+        permits[(controller.DeviceId, hostDeviceId)] = permit;
         return permit;
     }
 
     internal AccountDevice? Device(string ticket) => devices.Values.FirstOrDefault(d => d.Ticket == ticket && d.SignedIn);
 
-    internal AccountRemotePermit? Permit(string sessionId) =>
-        permits.TryGetValue(sessionId, out var permit) && permit.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? permit : null;
+    internal AccountRemotePermit? Permit(string controllerDeviceId, string hostDeviceId) =>
+        permits.TryGetValue((controllerDeviceId, hostDeviceId), out var permit) && permit.ExpiresAt > DateTimeOffset.UtcNow.ToUnixTimeSeconds() ? permit : null;
 }
 
 public sealed class AccountDevice : IAccountSignaling

@@ -3,8 +3,8 @@
 // replacement: a wss server on localhost (certificate localhost.crt beside this file) with its own
 // STUN responder. Protocol 2 checks each device's Ed25519 proof, pairs computers through single-use
 // invitations, starts sessions between paired computers and relays their signals. Protocol 3
-// checks the account hello, starts sessions from the permits that AccountService issued, answers a
-// busy host with the session to replace, and relays signals.
+// checks the account hello, starts a session when a controller names a host device it holds an
+// AccountService permit for, answers a busy host with the session to replace, and relays signals.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.WebSockets;
@@ -241,10 +241,11 @@ public sealed class SignalingServer : IAsyncDisposable
             await Send(to, new { type = "session", sessionId = session.Id, pairId, peerId = peer, offerer = pair.Controller.Id, iceServers = IceServers });
     }
 
-    async Task ConnectPermit(Client client, string sessionId, string? replacing)
+    /// <summary>A controller names the host device; its latest permit for that host gives the session.</summary>
+    async Task ConnectPermit(Client client, string targetDeviceId, string? replacing)
     {
-        var permit = accounts!.Permit(sessionId);
-        if (permit is null || permit.ControllerDeviceId != client.DeviceId) { await Send(client, new { type = "error", code = "not-authorized", sessionId }); return; }
+        if (accounts!.Permit(client.DeviceId!, targetDeviceId) is not { } permit) { await Send(client, new { type = "error", code = "not-authorized" }); return; }
+        var sessionId = permit.SessionId;
         if (Online(permit.HostDeviceId) is not { } host) { await Send(client, new { type = "error", code = "peer-offline", sessionId }); return; }
         if (sessions.ContainsKey(sessionId)) return;
         // A host serves one session; a new one must name it as the session it replaces.
