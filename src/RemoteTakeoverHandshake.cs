@@ -143,8 +143,9 @@ public sealed class RemoteTakeoverHandshake
             validate(authorization, expected);
             var permit = await redeem(authorization);
             // Cancellation during redeem has already reported false, so the redeemed permit is
-            // discarded.
-            if (Volatile.Read(in ended) != 0)
+            // discarded. Otherwise the exchange ends here, before accept, so neither the timer nor
+            // a closing peer can cancel a connection that accept may adopt.
+            if (Interlocked.Exchange(ref ended, 1) != 0)
             {
                 await discard(permit);
                 return;
@@ -157,9 +158,7 @@ public sealed class RemoteTakeoverHandshake
                 try { if (!adopted) await discard(permit); }
                 finally
                 {
-                    // The exchange ends whatever accept returned; the peer stays open only when
-                    // adopted, since ownership then passes on.
-                    Interlocked.Exchange(ref ended, 1);
+                    // The peer stays open only when adopted, since ownership then passes on.
                     controls.Writer.TryComplete();
                     if (!adopted) peer.Dispose();
                     completion.TrySetResult(adopted);

@@ -63,14 +63,20 @@ public class TakeoverTests
 {
     const string SessionId = "11111111-1111-1111-1111-111111111111";
 
-    static async Task<(RemoteTakeoverHandshake Handshake, DeskPeer Controller, Func<string, Task<DeskMessage>> Inbox)> Start(Action<RemoteAuthWire, RemoteAuthWire> validate)
+    /// <summary>With cancelInAccept, the timeout's Cancel runs while accept is adopting the peer.</summary>
+    static async Task<(RemoteTakeoverHandshake Handshake, DeskPeer Controller, Func<string, Task<DeskMessage>> Inbox)> Start(Action<RemoteAuthWire, RemoteAuthWire> validate, bool cancelInAccept = false)
     {
         var (host, controller) = await Peers.Pair();
-        var handshake = new RemoteTakeoverHandshake(host, SessionId,
+        RemoteTakeoverHandshake handshake = null!;
+        handshake = new RemoteTakeoverHandshake(host, SessionId,
             hello => new RemoteAuthWire { HostDeviceID = "host", ConnectionNonce = hello.ConnectionNonce, CodeVersion = 1 },
             validate,
             _ => Task.FromResult(new JsonObject { ["permit"] = "p" }),
-            (permit, _) => Task.FromResult(permit["permit"]!.GetValue<string>() == "p"),
+            (permit, _) =>
+            {
+                if (cancelInAccept) handshake.Cancel();
+                return Task.FromResult(permit["permit"]!.GetValue<string>() == "p" && !host.IsClosed);
+            },
             _ => Task.CompletedTask);
         var inbox = Peers.Inbox(controller);
         controller.Start();
@@ -78,10 +84,12 @@ public class TakeoverTests
         return (handshake, controller, inbox);
     }
 
-    [Fact]
-    public async Task HelloChallengeAuthorizeAccept()
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public async Task HelloChallengeAuthorizeAccept(bool cancelInAccept)
     {
-        var (handshake, controller, inbox) = await Start((authorization, proof) => Assert.Equal(proof.ConnectionNonce, authorization.ConnectionNonce));
+        var (handshake, controller, inbox) = await Start((authorization, proof) => Assert.Equal(proof.ConnectionNonce, authorization.ConnectionNonce), cancelInAccept);
         await controller.Send(new DeskMessage { Type = "accountHello", RemoteAuth = new() { ConnectionNonce = "n1", ReplacingSessionID = SessionId } });
         var challenge = await inbox("accountChallenge");
         Assert.Equal("host", challenge.RemoteAuth!.HostDeviceID);
