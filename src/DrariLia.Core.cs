@@ -32,9 +32,9 @@ public sealed class GitRemoteClient
  /// <summary>
  /// The handler may finish after the request has completed or the connection has dropped, so both
  /// are checked again under the lock before replying. Clearing prompting lets a later prompt be
- /// answered. A null value is sent as a cancellation.
+ /// answered. A null value, or a handler that fails, is sent as a cancellation.
  /// </summary>
- async Task Answer(GitWire prompt,GitAuthenticationHandler handler,CancellationToken cancel,Func<GitWire,Task> sender){try{var value=await handler(prompt,cancel);lock(gate)if(cancel.IsCancellationRequested||!pending.ContainsKey(prompt.RequestID))return;else prompting.Remove(prompt.RequestID);await sender(new GitWire{Op="authResponse",RequestID=prompt.RequestID,PromptID=prompt.PromptID,Secret=value,Cancelled=value is null});}catch(OperationCanceledException){}catch{}}
+ async Task Answer(GitWire prompt,GitAuthenticationHandler handler,CancellationToken cancel,Func<GitWire,Task> sender){try{string? value;try{value=await handler(prompt,cancel);}catch{value=null;}lock(gate)if(cancel.IsCancellationRequested||!pending.ContainsKey(prompt.RequestID))return;else prompting.Remove(prompt.RequestID);await sender(new GitWire{Op="authResponse",RequestID=prompt.RequestID,PromptID=prompt.PromptID,Secret=value,Cancelled=value is null});}catch(OperationCanceledException){}catch{}}
  public async Task<GitWire> Request(GitWire request,GitAuthenticationHandler? authenticate=null)
  {
   // Continuations run asynchronously because Receive completes this source while holding the gate.
