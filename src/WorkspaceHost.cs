@@ -487,6 +487,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
 
     private async Task Failed(string id, uint generation, string text)
     {
+        var replying = false;
         await gate.WaitAsync();
         try
         {
@@ -520,9 +521,12 @@ public sealed class WorkspaceHost : IAsyncDisposable
                 if (active is not null && group.Contains(active))
                     await Focus(entries.FirstOrDefault(e => e.VideoGeneration is not null)!);
             }
+            replying = true;
             await send(State(text));
         }
-        catch { }
+        // A failed cleanup, stop or refocus still gets the state reply, so the client does not keep
+        // a stale view of the workspaces.
+        catch { if (!replying) try { await send(State(text)); } catch { } }
         finally
         {
             gate.Release();
