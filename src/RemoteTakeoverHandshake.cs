@@ -143,8 +143,8 @@ public sealed class RemoteTakeoverHandshake
             validate(authorization, expected);
             var permit = await redeem(authorization);
             // Cancellation during redeem has already reported false, so the redeemed permit is
-            // discarded. Otherwise the exchange ends here, before accept, so neither the timer nor
-            // a closing peer can cancel a connection that accept may adopt.
+            // discarded. Otherwise the exchange ends here, before accept, so a Cancel from the timer
+            // or a closing peer cannot report false for a connection that accept may adopt.
             if (Interlocked.Exchange(ref ended, 1) != 0)
             {
                 await discard(permit);

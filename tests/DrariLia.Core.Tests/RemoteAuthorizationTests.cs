@@ -75,7 +75,7 @@ public class TakeoverTests
             (permit, _) =>
             {
                 if (cancelInAccept) handshake.Cancel();
-                return Task.FromResult(permit["permit"]!.GetValue<string>() == "p" && !host.IsClosed);
+                return Task.FromResult(permit["permit"]!.GetValue<string>() == "p");
             },
             _ => Task.CompletedTask);
         var inbox = Peers.Inbox(controller);
