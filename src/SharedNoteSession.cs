@@ -51,13 +51,13 @@ public sealed class SharedNoteStore
         lock (gate)
         {
             if (error is not null) throw new IOException(error);
-            if (SharedNoteDocument.Utf8.GetByteCount(text) > 131072) throw new IOException(
+            if (SharedNoteDocument.Utf8.GetByteCount(text) > SharedNoteDocument.MaximumBytes) throw new IOException(
                 "128 KB limit reached. Original text kept.");
             // Unchanged text does not advance the clock or trigger a send.
             if (text == document.Text) return;
             // The clock is a strict total order.  At the last legal safe integer, preserving
             // another revision would either wrap (JSON would corrupt it) or tie the previous one.
-            if (document.Clock >= ((1L << 53) - 2)) throw new IOException("Invalid note revision.");
+            if (document.Clock >= SharedNoteDocument.MaximumClock) throw new IOException("Invalid note revision.");
             var timestamp = now ?? DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
             // The clock always increases, even if the wall clock goes back. For example, clock
             // 1000 and now 990 give clock 1001.
@@ -258,9 +258,9 @@ public sealed class SharedNoteSession : IDisposable
                 // A new begin discards any unfinished transfer. The clock and timestamp must stay
                 // within the JSON safe-integer range. The author must be a lowercase GUID and the
                 // hash 64 lowercase hex characters, because the digest is compared ordinally.
-                if (active && Guid.TryParseExact(wire.Id, "D", out _) && wire.Clock is >= 0 and <= ((1L << 53) - 2) &&
-                    wire.SavedAt is >= 0 and <= ((1L << 53) - 2) && Guid.TryParseExact(wire.Author, "D", out _) &&
-                    wire.Author == wire.Author?.ToLowerInvariant() && wire.Size is >= 0 and <= 131072 &&
+                if (active && Guid.TryParseExact(wire.Id, "D", out _) && wire.Clock is >= 0 and <= SharedNoteDocument.MaximumClock &&
+                    wire.SavedAt is >= 0 and <= SharedNoteDocument.MaximumClock && Guid.TryParseExact(wire.Author, "D", out _) &&
+                    wire.Author == wire.Author?.ToLowerInvariant() && wire.Size is >= 0 and <= SharedNoteDocument.MaximumBytes &&
                     wire.Hash?.Length == 64 && wire.Hash.All(c => "0123456789abcdef".Contains(c))) { ResetIncoming(); incoming = wire; bytes = new(); }
                 else Reject();
                 break;
