@@ -33,16 +33,16 @@ public sealed record AccountSignalingSession(AccountPeerScope Scope, string Peer
             InternetIdentity.Hash(InternetIdentity.Decode(peerKey, 32)) != peerId) throw new IOException("The remote device identity does not match this connection.");
         // These are decoded only to check them, and the results are discarded.
         _ = InternetIdentity.Decode(nonce, 32); _ = InternetIdentity.Decode(secret, 32);
-        var isHost = offerer == deviceId;
+        var isOfferer = offerer == deviceId;
         // When this device is the offerer, it must hold a permit that matches every field, with
         // the peer as host and itself as controller. Otherwise the peer must be the offerer and no
         // permit may exist.
-        if (isHost ? requested is null || requested.SessionId != sessionId ||
+        if (isOfferer ? requested is null || requested.SessionId != sessionId ||
             requested.HostDeviceId != peerId || requested.ControllerDeviceId != deviceId || requested.HostPublicKey != peerKey ||
             requested.ConnectionNonce != nonce || requested.SignalingSecret != secret :
             offerer != peerId || requested is not null)
             throw new IOException("The remote session does not match its account authorization.");
-        return new(new(sessionId, peerId, nonce), peerKey, secret, isHost);
+        return new(new(sessionId, peerId, nonce), peerKey, secret, isOfferer);
     }
 }
 public interface IInternetRtcSession : IDisposable

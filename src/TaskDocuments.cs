@@ -532,8 +532,8 @@ public sealed class TaskDocuments {
         foreach (var task in cache.Documents.Where(d => d.Kind == "task" && d.Data is not null)) {
             var cloudReference = task.Cloud?[field];
             JsonNode? reference = cloudReference?.DeepClone() ?? task.Data![field]?.DeepClone();
-            foreach (var task_op in cache.Operations.Where(o => o.Kind == "task" && o.Id == task.Id))
-                if (task_op.Patch.ContainsKey(field)) reference = task_op.Patch[field]?.DeepClone();
+            foreach (var operation in cache.Operations.Where(o => o.Kind == "task" && o.Id == task.Id))
+                if (operation.Patch.ContainsKey(field)) reference = operation.Patch[field]?.DeepClone();
             if (kind == "status") reference = JsonValue.Create(FinalMigration(reference?.GetValue<string>()));
             else if (cache.Operations.Any(o => o.Kind == kind && o.Deleted && o.Id == reference?.GetValue<string>())) reference = null;
             if (cloudReference?.GetValue<string>() == id || reference?.GetValue<string>() == id || task.Data![field]?.GetValue<string>() == id)
@@ -708,8 +708,8 @@ public sealed class TaskDocuments {
             var local = Copy(document.Data);
             var ahead = cache.Operations.Where(o => o.Kind == operation.Kind && o.Id == operation.Id).ToArray();
             // True when the server's current copy has no data.
-            var localDeleted = operation.Current is { } currentVersion && currentVersion["data"] is null;
-            if (keepLocal && operation.Kind != "task" && localDeleted)
+            var cloudDeleted = operation.Current is { } currentVersion && currentVersion["data"] is null;
+            if (keepLocal && operation.Kind != "task" && cloudDeleted)
                 throw new ArgumentException("Deleted projects and statuses cannot be restored. Create a new item instead.");
             if (operation.Current is not null) {
                 document.Cloud = Copy(operation.Current["data"]?.AsObject());
@@ -767,7 +767,7 @@ public sealed class TaskDocuments {
             } else if (keepLocal) {
                 // The server copy is gone. An item that existed there is kept only as a task copy
                 // under a new id, while a never-uploaded item is queued again under its own id.
-                if (operation.Base is not null || localDeleted) {
+                if (operation.Base is not null || cloudDeleted) {
                     if (operation.Kind != "task") throw new ArgumentException("Deleted projects and statuses cannot be restored. Create a new item instead.");
                     if (local is not null) {
                         var copy = Guid.NewGuid().ToString();

@@ -266,7 +266,6 @@ public sealed class WorkspaceHost : IAsyncDisposable
             requestID = wire.RequestID;
             var previousActive = active;
             string? focusText = null;
-            Entry? removed = null;
             try
             {
                 switch (wire.Op)
@@ -349,8 +348,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
                     }
                     case "remove":
                     {
-                        var found = entries.FirstOrDefault(e => e.Id == wire.Id) ?? throw new InvalidOperationException("App removed.");
-                        removed = found;
+                        var removed = entries.FirstOrDefault(e => e.Id == wire.Id) ?? throw new InvalidOperationException("App removed.");
                         Release();
                         var closed = removed.GroupID is null ? [removed] : entries.Where(e => e.GroupID == removed.GroupID).ToArray();
                         foreach (var c in closed) entries.Remove(c);
@@ -402,9 +400,9 @@ public sealed class WorkspaceHost : IAsyncDisposable
                 focusText = e.Message;
                 // Refocus the previous workspace if it still exists, or else the first one that is
                 // still streaming.
-                removed = previousActive is not null && entries.Contains(previousActive) ? previousActive : entries.FirstOrDefault(e => e.VideoGeneration is not null);
+                var refocus = previousActive is not null && entries.Contains(previousActive) ? previousActive : entries.FirstOrDefault(e => e.VideoGeneration is not null);
                 // If focusing fails, clear the active workspace and its input.
-                try { await Focus(removed); } catch { active = null; inputReady = false; }
+                try { await Focus(refocus); } catch { active = null; inputReady = false; }
             }
             // Every accepted request gets a state reply, including failed ones.
             await send(State(focusText));
