@@ -58,7 +58,7 @@ public sealed class AppActionsHost
         // Malformed ids or unknown ops get no reply at all.
         if (!Guid.TryParse(wire.Id, out _) || (wire.Op is not ("list" or "invoke"))) return null;
         // Never waits: an overlapping invoke is told "busy", an overlapping list is dropped.
-        if (!await gate.WaitAsync(0)) return wire.Op == "invoke" ? Resultant("busy") : null;
+        if (!await gate.WaitAsync(0)) return wire.Op == "invoke" ? Result("busy") : null;
         var ticket = Interlocked.Read(ref epoch);
         try {
             // After Reset, the old snapshot and its revision are discarded so nothing listed
@@ -66,7 +66,7 @@ public sealed class AppActionsHost
             if (snapshotEpoch != ticket) { targets = Array.Empty<IAppActionTarget>(); revision = Guid.NewGuid().ToString(); validUntil = cooldownUntil = 0; snapshotEpoch = ticket; }
             // An invoke must name the current revision within 3 seconds of the last listing; this
             // is checked before rediscovery and again after it.
-            if (wire.Op == "invoke" && (wire.Revision != revision || now() >= validUntil || !targets.Any(t=>t.Action.Id == wire.ActionID && t.Action.Enabled))) return Resultant("stale");
+            if (wire.Op == "invoke" && (wire.Revision != revision || now() >= validUntil || !targets.Any(t=>t.Action.Id == wire.ActionID && t.Action.Enabled))) return Result("stale");
             // During the 1-second cooldown after a press, discovery is skipped and the listing is
             // empty.
             var found = now() < cooldownUntil ? Array.Empty<IAppActionTarget>() : await Task.Run(discover);
@@ -81,16 +81,16 @@ public sealed class AppActionsHost
             targets = next; validUntil = now() + 3;
             if (wire.Op == "list") return new AppActionsWire { Op = "snapshot", Id = wire.Id, Revision = revision, Actions = targets.Select(t=>t.Action).ToArray() };
             var target = targets.FirstOrDefault(t=>t.Action.Id == wire.ActionID && t.Action.Enabled);
-            if (wire.Revision != revision || target is null) return Resultant("stale");
-            if (!canInvoke(target.Action)) return Resultant("microphoneUnavailable");
+            if (wire.Revision != revision || target is null) return Result("stale");
+            if (!canInvoke(target.Action)) return Result("microphoneUnavailable");
             // The snapshot is consumed before pressing, so one revision allows at most one press.
             targets = Array.Empty<IAppActionTarget>(); revision = Guid.NewGuid().ToString(); validUntil = 0; var deadline = now()+1;
             // The press may go ahead only while no Reset has happened, the 1-second deadline holds
             // and the microphone is still usable.
             var ok = await Task.Run(() => target.Press(() => ticket == Interlocked.Read(ref epoch) && now() < deadline && canInvoke(target.Action)));
             cooldownUntil = now()+1;
-            return ticket == Interlocked.Read(ref epoch) ? Resultant(ok ? "sent" : "failed") : null;
+            return ticket == Interlocked.Read(ref epoch) ? Result(ok ? "sent" : "failed") : null;
         } finally { gate.Release(); }
-        AppActionsWire Resultant(string status) => new AppActionsWire { Op = "result", Id = wire.Id, Status = status };
+        AppActionsWire Result(string status) => new AppActionsWire { Op = "result", Id = wire.Id, Status = status };
     }
 }

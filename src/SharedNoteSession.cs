@@ -271,13 +271,13 @@ public sealed class SharedNoteSession : IDisposable
                 if (incoming is not null && incoming.Id == wire.Id && bytes is not null && wire.Offset == bytes.Length && wire.Data is
                     { Length: <= 24576 })
                 {
-                    byte[] bytes;
-                    try { bytes = Convert.FromBase64String(wire.Data); }
+                    byte[] chunk;
+                    try { chunk = Convert.FromBase64String(wire.Data); }
                     catch (FormatException) { Reject(); break; }
                     // Empty chunks are rejected, and so is any chunk that would overflow the size
                     // announced in begin.
-                    if (bytes.Length is < 1 or > 16384 || bytes.Length + this.bytes.Length > incoming.Size) Reject();
-                    else this.bytes.Write(bytes);
+                    if (chunk.Length is < 1 or > 16384 || chunk.Length + bytes.Length > incoming.Size) Reject();
+                    else bytes.Write(chunk);
                 }
                 else Reject();
                 break;

@@ -81,8 +81,8 @@ public sealed class TaskSynchronizer
                     continue;
                 }
                 PushRequests += 1;
-                var response2 = await transport.Request("/v1/tasks/push", wire, cancellation);
-                var results = response2["results"]!.AsArray().OfType<JsonObject>().ToArray();
+                var pushResponse = await transport.Request("/v1/tasks/push", wire, cancellation);
+                var results = pushResponse["results"]!.AsArray().OfType<JsonObject>().ToArray();
                 // If the server's reply omits this operation's id, none of the results are
                 // applied.
                 if (!results.Any(r => r["op_id"]?.GetValue<string>() == operation.OpId))
