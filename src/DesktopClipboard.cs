@@ -164,7 +164,7 @@ public sealed class DesktopClipboardSession
                 // a time. A size outside 0 to TextLimit leaves nothing receiving.
                 ResetAssembly();
                 if (wire.Size is { } length and >= 0 and <= TextLimit)
-                { receiving = wire.Id; size = wire.Size.Value; started = Now; }
+                { receiving = wire.Id; size = length; started = Now; }
                 break;
             case "chunk" when receiving == wire.Id:
                 // Chunks must arrive in order with no gaps, since each offset must equal the bytes

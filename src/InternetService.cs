@@ -257,7 +257,7 @@ public sealed class InternetService : IAsyncDisposable
                         using var document = JsonDocument.Parse(message.ToArray());
                         // The element is cloned so it outlives the document disposed at the end of
                         // this iteration.
-                        var root = document.RootElement; var data = root.Clone();
+                        var data = document.RootElement.Clone();
                         // Messages from a socket that has since been replaced or disowned are
                         // dropped.
                         await Serial(async () => { if (ReferenceEquals(socket, ws) && owner == generation) await Handle(data); });

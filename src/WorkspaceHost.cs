@@ -1,5 +1,3 @@
-using DrariLia.Core;
-
 namespace DrariLia.Core;
 
 /// <summary>
@@ -507,7 +505,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
                 await Cleanup(group);
                 foreach (var entry in entries)
                     await entry.Capture.Reconcile(CancellationToken.None);
-                await Focus(active ?? entries.FirstOrDefault(e => e.VideoGeneration is not null)!);
+                await Focus(active ?? entries.FirstOrDefault(e => e.VideoGeneration is not null));
             }
             else
             {
@@ -517,7 +515,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
                     child.VideoGeneration = null;
                 }
                 if (active is not null && group.Contains(active))
-                    await Focus(entries.FirstOrDefault(e => e.VideoGeneration is not null)!);
+                    await Focus(entries.FirstOrDefault(e => e.VideoGeneration is not null));
             }
             replying = true;
             await send(State(text));
