@@ -3,7 +3,7 @@ using System.Threading.Channels;
 
 namespace DrariLia.Core;
 
-/// Remote-account proof exchange for a connection that stays pending until the peer's authorization is accepted.
+/// <summary>Remote-account proof exchange for a connection that stays pending until the peer's authorization is accepted.</summary>
 public sealed class RemoteTakeoverHandshake
 {
     private readonly DeskPeer peer;
@@ -19,13 +19,13 @@ public sealed class RemoteTakeoverHandshake
     private int ended;
     private readonly TaskCompletionSource<bool> completion = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    /// - Parameter sessionId: The session the peer expects for a fresh connection.
-    /// - Parameter challenge: Creates this Windows server's proof for the peer's hello.
-    /// - Parameter validate: Verifies the peer's authorization against the issued proof.
-    /// - Parameter redeem: Redeems the authorization after it has validated.
-    /// - Parameter accept: Hands the connection over to the application.
-    /// - Parameter discard: Discards a redeemed permit that was not adopted.
-    /// - Parameter alternateSessionIds: Permits a replacement peer to reuse its prior identity.
+    /// <param name="sessionId">The session the peer expects for a fresh connection.</param>
+    /// <param name="challenge">Creates this Windows server's proof for the peer's hello.</param>
+    /// <param name="validate">Verifies the peer's authorization against the issued proof.</param>
+    /// <param name="redeem">Redeems the authorization after it has validated.</param>
+    /// <param name="accept">Hands the connection over to the application.</param>
+    /// <param name="discard">Discards a redeemed permit that was not adopted.</param>
+    /// <param name="alternateSessionIds">Permits a replacement peer to reuse its prior identity.</param>
     public RemoteTakeoverHandshake(
         DeskPeer peer,
         string sessionId,
@@ -56,10 +56,10 @@ public sealed class RemoteTakeoverHandshake
         });
     }
 
-    /// Reports exactly once whether the caller won takeover and acquired ownership of the connection.
+    /// <summary>Reports exactly once whether the caller won takeover and acquired ownership of the connection.</summary>
     public Task<bool> Completion => completion.Task;
 
-    /// Starts receiving control messages and cancels when authorization does not finish in time.
+    /// <summary>Starts receiving control messages and cancels when authorization does not finish in time.</summary>
     public void Start()
     {
         peer.OnPacket = packet =>
@@ -101,7 +101,7 @@ public sealed class RemoteTakeoverHandshake
         });
     }
 
-    /// Ends the exchange, closes the peer and reports that takeover did not happen.
+    /// <summary>Ends the exchange, closes the peer and reports that takeover did not happen.</summary>
     public void Cancel()
     {
         // Cancel, Deny and adoption each set ended first, so only the first of them closes the

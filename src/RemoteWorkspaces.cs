@@ -2,7 +2,7 @@ using System.Buffers.Binary;
 
 namespace DrariLia.Core;
 
-/// Stable workspace metadata and the opaque video prefix used while multiple captures run at once.
+/// <summary>Stable workspace metadata and the opaque video prefix used while multiple captures run at once.</summary>
 public static class RemoteWorkspaces
 {
     public const string Capability = "multiAppV1";

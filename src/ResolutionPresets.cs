@@ -1,6 +1,6 @@
 namespace DrariLia.Core;
 
-/// Common desktop resolutions offered as presets.
+/// <summary>Common desktop resolutions offered as presets.</summary>
 public sealed record ResolutionPreset(string Group, DeskSize Size, string? Name = null)
 {
     /// <summary>
