@@ -57,7 +57,7 @@ public sealed class WorkspaceHost : IAsyncDisposable
         this.supportsPanels = supportsPanels;
         // Panel groups use 3 streams. With capacity 4 and 2 entries, for example, "appPanels"
         // needs 5 and is rejected.
-        capacity = this.simultaneous ? Math.Clamp(limit, 1, 4) : 3;
+        capacity = this.simultaneous ? Math.Clamp(limit, 1, RemoteWorkspaces.ExpandedLimit) : RemoteWorkspaces.Limit;
     }
 
     /// <summary>
