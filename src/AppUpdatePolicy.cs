@@ -6,12 +6,7 @@ public static class AppUpdatePolicy
     public const string Platform = "windows";
 
     /// <summary>Orders two versions by their components; an unparsable one compares equal.</summary>
-    public static int Compare(string a, string b)
-    {
-        if (AppVersion.Components(a) is not { } x || AppVersion.Components(b) is not { } y) return 0;
-        for (var i = 0; i < 4; i++) if (x[i] != y[i]) return x[i].CompareTo(y[i]);
-        return 0;
-    }
+    public static int Compare(string a, string b) => AppVersion.IsNewer(a, b) ? 1 : AppVersion.IsNewer(b, a) ? -1 : 0;
 }
 
 public static class MediaSourcePolicy
